@@ -1,0 +1,138 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using System.Windows.Forms;
+using Xunit;
+
+// The library keeps static state (lastRequest, token) and the tests change the working directory.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace PZP.Tests
+{
+    public class PzpTests : IDisposable
+    {
+        static readonly string Data = AppDomain.CurrentDomain.BaseDirectory;
+        readonly string startDir = Environment.CurrentDirectory;
+
+        public PzpTests()
+        {
+            // c:\fensalor\pzp becomes a name in the working directory under Mono.
+            Environment.CurrentDirectory = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+            UseCertificate("test.pfx");
+            File.WriteAllText("KDAVKA.001", "davka jedna");
+        }
+
+        public void Dispose()
+        {
+            Environment.CurrentDirectory = startDir;
+        }
+
+        static void UseCertificate(string pfx)
+        {
+            Environment.SetEnvironmentVariable("SIGNER_PFX", pfx == null ? null : Path.Combine(Data, pfx));
+            Environment.SetEnvironmentVariable("SIGNER_PFX_PASSWORD", "test");
+        }
+
+        // Runs the call while a timer on this thread closes each message box, and hands the settings
+        // dialog to fill when one is given.
+        static T CloseDialogs<T>(Func<T> call, Action<Nastaveni> fill = null)
+        {
+            using (Timer timer = new Timer { Interval = 300 })
+            {
+                timer.Tick += (s, e) =>
+                {
+                    foreach (Form form in Application.OpenForms.Cast<Form>().ToArray())
+                    {
+                        if (form is Nastaveni && fill != null) fill((Nastaveni)form);
+                        else form.Close();
+                    }
+                };
+                timer.Start();
+                return call();
+            }
+        }
+
+        [Fact]
+        public void Md5OfStringAndBytes()
+        {
+            Assert.Equal("900150983cd24fb0d6963f7d28e17f72", CommonFce.CalculateMD5Hash("abc"));
+            Assert.Equal("900150983cd24fb0d6963f7d28e17f72", CommonFce.CalculateMD5HashBytes(Encoding.ASCII.GetBytes("abc")));
+        }
+
+        [Fact]
+        public void EncryptThenDecryptGivesTheTextBack()
+        {
+            string encrypted = CommonFce.encrypt(" heslo č ");
+            Assert.DoesNotContain("heslo", encrypted);
+            Assert.Equal("heslo č", CommonFce.decrypt(encrypted));
+        }
+
+        [Fact]
+        public void ExportToPemWrapsTheCertificate()
+        {
+            X509Certificate2 cert = new X509Certificate2(Path.Combine(Data, "test.cer"));
+            string[] lines = PzpLibrary.ExportToPEM(cert).Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
+
+            Assert.Equal("-----BEGIN CERTIFICATE-----", lines.First());
+            Assert.Equal("-----END CERTIFICATE-----", lines.Last());
+            Assert.All(lines, line => Assert.True(line.Length <= 76));
+            Assert.Equal(cert.RawData, Convert.FromBase64String(string.Concat(lines.Skip(1).Take(lines.Length - 2))));
+        }
+
+        [Fact]
+        public void DecodeOutputJoinsFilesInTheDeclaredEncoding()
+        {
+            // A TEXT file replaces what came before it; BASE64 files are appended.
+            string reply = "<?xml version=\"1.0\" encoding=\"windows-1250\"?><Komunikace><Data>"
+                + "<Soubor Format=\"BASE64\">" + Convert.ToBase64String(Encoding.UTF8.GetBytes("<A/>")) + "</Soubor>"
+                + "<Soubor Format=\"TEXT\">&lt;Text&gt;čau&lt;/Text&gt;</Soubor>"
+                + "<Soubor Format=\"BASE64\">" + Convert.ToBase64String(Encoding.UTF8.GetBytes("<B/>")) + "</Soubor>"
+                + "</Data></Komunikace>";
+            Assert.Equal(Encoding.GetEncoding(1250).GetBytes("<?xml version=\"1.0\" encoding=\"windows-1250\"?><Data><Text>čau</Text><B/></Data>"),
+                PzpLibrary.DecodeOutput(reply));
+
+            Assert.Equal(Encoding.UTF8.GetBytes("<?xml version=\"1.0\" encoding=\"utf-8\"?><Data>čau</Data>"),
+                PzpLibrary.DecodeOutput("<Komunikace><Data><Soubor Format=\"TEXT\">čau</Soubor></Data></Komunikace>"));
+        }
+
+        [Fact]
+        public void TestSigningReportsSha256WithACertificateAndFailureWithout()
+        {
+            byte[] odpoved = null;
+            string[] davky = { "KDAVKA.001" };
+
+            Assert.Equal("Sestavení a podepsání dat bylo úspěšné (algoritmus SHA-256)\r\n Byl proveden pouze test podepsání, data nebyla odeslána do pojišťovny !",
+                CloseDialogs(() => PzpLibrary.SendDavkyToPoj("111", davky, out odpoved, true)));
+
+            UseCertificate(null);
+            Assert.StartsWith("Sestavení a podepsání dat se nezdařilo!",
+                CloseDialogs(() => PzpLibrary.SendDavkyToPoj("111", davky, out odpoved, true)));
+        }
+
+        [Fact]
+        public void SettingsDialogSavesEncryptedLoginThatLoadsBack()
+        {
+            CommonFce.token = null;
+            Assert.False(CloseDialogs(() => CommonFce.GetPrihlasovciUdaje()));
+
+            Assert.True(CloseDialogs(() => CommonFce.GetPrihlasovciUdaje(), dialog =>
+            {
+                dialog.Controls["textBoxLogin"].Text = "lekar";
+                dialog.Controls["textBoxHeslo"].Text = "tajne heslo";
+                dialog.Controls["textBoxEmail"].Text = "lekar@example.cz";
+                dialog.AcceptButton.PerformClick();
+            }));
+
+            string saved = File.ReadAllText(@"c:\fensalor\pzp\settings.bin");
+            Assert.DoesNotContain("tajne heslo", saved);
+            Assert.Contains(CommonFce.encrypt("tajne heslo"), saved);
+
+            CommonFce.token = null;
+            Assert.True(CommonFce.GetPrihlasovciUdaje());
+            Assert.Equal(new[] { "lekar", "tajne heslo", "lekar@example.cz" },
+                new[] { CommonFce.token.login_name, CommonFce.token.login_pwd, CommonFce.token.login_email });
+        }
+    }
+}
