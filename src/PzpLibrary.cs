@@ -185,6 +185,9 @@ namespace PZP
 
             }
 
+            // PZP_PORTAL_URL, when set, sends every supported insurer's batches to that address instead.
+            url = Environment.GetEnvironmentVariable("PZP_PORTAL_URL") ?? url;
+
             Uri uri=new Uri(url);
             string postData = "";
 

@@ -1,9 +1,13 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Windows.Forms;
+using System.Xml;
 using Xunit;
 
 // The library keeps static state (lastRequest, token) and the tests change the working directory.
@@ -21,7 +25,9 @@ namespace PZP.Tests
             // c:\fensalor\pzp becomes a name in the working directory under Mono.
             Environment.CurrentDirectory = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
             UseCertificate("test.pfx");
+            Environment.SetEnvironmentVariable("PZP_PORTAL_URL", null);
             File.WriteAllText("KDAVKA.001", "davka jedna");
+            File.WriteAllBytes("KDAVKA.002", new byte[] { 1, 2, 3 });
         }
 
         public void Dispose()
@@ -51,6 +57,45 @@ namespace PZP.Tests
                 };
                 timer.Start();
                 return call();
+            }
+        }
+
+        static int FreePort()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        static void PointAtPort(int port)
+        {
+            Environment.SetEnvironmentVariable("PZP_PORTAL_URL", "http://127.0.0.1:" + port + "/kom_brana.phtml");
+        }
+
+        // Sends both batch files to the portal stand-in, started with the certificate it verifies
+        // signatures with.
+        static string SendToPortal(string cer, out byte[] odpoved)
+        {
+            int port = FreePort();
+            Process portal = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(Data, "PzpPortal.exe") + "\" " + port + " \"" + Path.Combine(Data, cer) + "\"")
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true
+            });
+            try
+            {
+                portal.StandardOutput.ReadLine();
+                PointAtPort(port);
+                byte[] reply = null;
+                string id = CloseDialogs(() => PzpLibrary.SendDavkyToPoj("VZP", new[] { "KDAVKA.001", "KDAVKA.002" }, out reply));
+                odpoved = reply;
+                return id;
+            }
+            finally
+            {
+                portal.Kill();
             }
         }
 
@@ -133,6 +178,39 @@ namespace PZP.Tests
             Assert.True(CommonFce.GetPrihlasovciUdaje());
             Assert.Equal(new[] { "lekar", "tajne heslo", "lekar@example.cz" },
                 new[] { CommonFce.token.login_name, CommonFce.token.login_pwd, CommonFce.token.login_email });
+        }
+
+        [Fact]
+        public void SendDavkyToPojPostsSignedBatchesAndReturnsTheFilingId()
+        {
+            byte[] odpoved;
+            Assert.NotEqual("", SendToPortal("test.cer", out odpoved));
+
+            XmlDocument receipt = new XmlDocument();
+            receipt.LoadXml(Encoding.UTF8.GetString(odpoved));
+            Assert.Equal(new[] { "KDAVKA.001:11", "KDAVKA.002:3" }, receipt.SelectNodes("Data/Soubor").Cast<XmlElement>()
+                .Select(s => s.GetAttribute("Jmeno") + ":" + s.GetAttribute("Velikost")));
+            Assert.Contains("<Soubor Jmeno=\"KDAVKA.002\" Format=\"BASE64\">AQID</Soubor>", PzpLibrary.lastRequest);
+            Assert.Contains("-----BEGIN PKCS7-----", PzpLibrary.lastRequest);
+        }
+
+        [Fact]
+        public void SendToAnUnknownInsurerSendsNothing()
+        {
+            // Nothing listens on the port, so a send would throw.
+            PointAtPort(FreePort());
+            byte[] odpoved;
+            Assert.Equal("", PzpLibrary.SendDavkyToPoj("112", new[] { "KDAVKA.001" }, out odpoved));
+            Assert.Equal("Nepodporovana pojistovna.", Encoding.ASCII.GetString(odpoved));
+        }
+
+        [Fact]
+        public void ReplyWithoutFilingIdReturnsEmpty()
+        {
+            // The stand-in verifies with another certificate than the one that signs.
+            byte[] odpoved;
+            Assert.Equal("", SendToPortal("other.cer", out odpoved));
+            Assert.Contains("<Chyba>", Encoding.UTF8.GetString(odpoved));
         }
     }
 }
