@@ -19,11 +19,12 @@ namespace PZP.Tests
     {
         static readonly string Data = AppDomain.CurrentDomain.BaseDirectory;
         readonly string startDir = Environment.CurrentDirectory;
+        readonly string workDir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
 
         public PzpTests()
         {
             // c:\fensalor\pzp becomes a name in the working directory under Mono.
-            Environment.CurrentDirectory = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+            Environment.CurrentDirectory = workDir;
             UseCertificate("test.pfx");
             Environment.SetEnvironmentVariable("PZP_PORTAL_URL", null);
             File.WriteAllText("KDAVKA.001", "davka jedna");
@@ -33,6 +34,7 @@ namespace PZP.Tests
         public void Dispose()
         {
             Environment.CurrentDirectory = startDir;
+            Directory.Delete(workDir, true);
         }
 
         static void UseCertificate(string pfx)
