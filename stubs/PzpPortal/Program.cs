@@ -20,10 +20,11 @@ namespace PzpPortal
         static void Main(string[] args)
         {
             X509Certificate2Collection certificate = new X509Certificate2Collection(new X509Certificate2(args[1]));
+            string url = "http://127.0.0.1:" + args[0] + "/kom_brana.phtml";
             HttpListener listener = new HttpListener();
-            listener.Prefixes.Add("http://127.0.0.1:" + args[0] + "/kom_brana.phtml/");
+            listener.Prefixes.Add(url + "/");
             listener.Start();
-            Console.WriteLine("Portal listening on http://127.0.0.1:" + args[0] + "/kom_brana.phtml");
+            Console.WriteLine("Portal listening on " + url);
             int lastId = 0;
 
             while (true)
