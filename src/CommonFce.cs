@@ -128,11 +128,16 @@ namespace PZP
 
 
                     BinaryFormatter bf = new BinaryFormatter();
-                    using (FileStream fs = new FileStream(AppSettings + "\\settings.bin", FileMode.Create)) bf.Serialize(fs, token);
-
-                    token.login_name = dekr.login_name;
-                    token.login_pwd = dekr.login_pwd;
-                    token.login_email = dekr.login_email;
+                    try
+                    {
+                        using (FileStream fs = new FileStream(AppSettings + "\\settings.bin", FileMode.Create)) bf.Serialize(fs, token);
+                    }
+                    finally
+                    {
+                        token.login_name = dekr.login_name;
+                        token.login_pwd = dekr.login_pwd;
+                        token.login_email = dekr.login_email;
+                    }
                 }
                 catch
                 {

@@ -487,12 +487,11 @@ namespace PZP
 
                 if (soubornode != null)
                 {
-                    // A TEXT file replaces everything collected so far while BASE64 files are
-                    // appended, so with mixed formats only the last TEXT file and the BASE64 files
-                    // after it survive. A missing Format attribute throws.
+                    // TEXT and BASE64 files are appended in the order they come. A missing Format
+                    // attribute throws.
                     if (soubornode.Attributes["Format"].Value == "TEXT")
                     {
-                        vysledek = Encoding.GetEncoding(enc).GetBytes(soubornode.InnerText);
+                        vysledek = vysledek.Concat(Encoding.GetEncoding(enc).GetBytes(soubornode.InnerText)).ToArray();
                     }
 
                     if (soubornode.Attributes["Format"].Value == "BASE64")
@@ -566,18 +565,28 @@ namespace PZP
             stream.Write(postData, 0, postData.Length);
             stream.Close();
 
-            HttpWebResponse response = (HttpWebResponse)request.GetResponse();
-
-            Stream stream1 = response.GetResponseStream();
-            // Decodes using the response's declared charset; an empty CharacterSet makes
-            // GetEncoding throw.
-            StreamReader reader = new StreamReader(stream1, Encoding.GetEncoding(response.CharacterSet));
-            string reslt = reader.ReadToEnd();
-            reader.Close();
-            stream1.Close();
-            response.Close();
-
-            return reslt;
+            using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
+            using (Stream stream1 = response.GetResponseStream())
+            {
+                // Decodes using the response's declared charset; without one, the reply's XML
+                // declaration decides (utf-8 when it names none).
+                MemoryStream body = new MemoryStream();
+                stream1.CopyTo(body);
+                body.Position = 0;
+                Encoding encoding;
+                if ((response.ContentType ?? "").ToLower().Contains("charset="))
+                    encoding = Encoding.GetEncoding(response.CharacterSet);
+                else
+                {
+                    XmlTextReader declaration = new XmlTextReader(body);
+                    declaration.XmlResolver = null;
+                    declaration.Read();
+                    encoding = declaration.Encoding;
+                    body.Position = 0;
+                }
+                using (StreamReader reader = new StreamReader(body, encoding))
+                    return reader.ReadToEnd();
+            }
         }
         
         

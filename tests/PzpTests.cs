@@ -131,13 +131,13 @@ namespace PZP.Tests
         [Fact]
         public void DecodeOutputJoinsFilesInTheDeclaredEncoding()
         {
-            // A TEXT file replaces what came before it; BASE64 files are appended.
+            // Files of both formats are joined in order.
             string reply = "<?xml version=\"1.0\" encoding=\"windows-1250\"?><Komunikace><Data>"
                 + "<Soubor Format=\"BASE64\">" + Convert.ToBase64String(Encoding.UTF8.GetBytes("<A/>")) + "</Soubor>"
                 + "<Soubor Format=\"TEXT\">&lt;Text&gt;čau&lt;/Text&gt;</Soubor>"
                 + "<Soubor Format=\"BASE64\">" + Convert.ToBase64String(Encoding.UTF8.GetBytes("<B/>")) + "</Soubor>"
                 + "</Data></Komunikace>";
-            Assert.Equal(Encoding.GetEncoding(1250).GetBytes("<?xml version=\"1.0\" encoding=\"windows-1250\"?><Data><Text>čau</Text><B/></Data>"),
+            Assert.Equal(Encoding.GetEncoding(1250).GetBytes("<?xml version=\"1.0\" encoding=\"windows-1250\"?><Data><A/><Text>čau</Text><B/></Data>"),
                 PzpLibrary.DecodeOutput(reply));
 
             Assert.Equal(Encoding.UTF8.GetBytes("<?xml version=\"1.0\" encoding=\"utf-8\"?><Data>čau</Data>"),
@@ -194,6 +194,25 @@ namespace PZP.Tests
                 .Select(s => s.GetAttribute("Jmeno") + ":" + s.GetAttribute("Velikost")));
             Assert.Contains("<Soubor Jmeno=\"KDAVKA.002\" Format=\"BASE64\">AQID</Soubor>", PzpLibrary.lastRequest);
             Assert.Contains("-----BEGIN PKCS7-----", PzpLibrary.lastRequest);
+
+            // A reply whose Content-Type names no charset is read in the encoding its XML declares.
+            int port = FreePort();
+            HttpListener listener = new HttpListener();
+            listener.Prefixes.Add("http://127.0.0.1:" + port + "/kom_brana.phtml/");
+            listener.Start();
+            listener.BeginGetContext(result =>
+            {
+                HttpListenerContext context = listener.EndGetContext(result);
+                byte[] reply = Encoding.GetEncoding(1250).GetBytes("<?xml version=\"1.0\" encoding=\"windows-1250\"?>"
+                    + "<Komunikace><Data PZP_IdPodani=\"7\"><Soubor Format=\"TEXT\">čau</Soubor></Data></Komunikace>");
+                context.Response.ContentType = "text/xml";
+                context.Response.OutputStream.Write(reply, 0, reply.Length);
+                context.Response.Close();
+            }, null);
+            PointAtPort(port);
+            Assert.Equal("7", CloseDialogs(() => PzpLibrary.SendDavkyToPoj("VZP", new[] { "KDAVKA.001" }, out odpoved)));
+            Assert.Equal(Encoding.GetEncoding(1250).GetBytes("<?xml version=\"1.0\" encoding=\"windows-1250\"?><Data>čau</Data>"), odpoved);
+            listener.Close();
         }
 
         [Fact]
