@@ -42,21 +42,21 @@ namespace PZP
             }
             return sb.ToString().ToLower();
         }
-        static internal string sikey { get { return "PLACEHOLDER_ENCRYPTION_KEY"; } }
+        static internal string EncryptionKey { get { return "PLACEHOLDER_ENCRYPTION_KEY"; } }
         static internal string EncryptionSalt { get { return "PLACEHOLDER_SALT"; } }
 
         static public string encrypt(string tocrypt)
         {
             return CommonFce.CipherUtility.Encrypt<TripleDESCryptoServiceProvider>(
                          (tocrypt ?? "").Trim(),
-                         sikey,
+                         EncryptionKey,
                           EncryptionSalt);
         }
         static public string decrypt(string todecrypt)
         {
             return CommonFce.CipherUtility.Decrypt<TripleDESCryptoServiceProvider>(
                        todecrypt,
-                        sikey,
+                        EncryptionKey,
                          EncryptionSalt);
         }
 

@@ -202,18 +202,18 @@ namespace PZP
             // ID; malformed XML throws out of this method from either parse.
             odpoved=DecodeOutput(postData);
 
-            XmlDocument xm2 = new XmlDocument();
+            XmlDocument odpovedXml = new XmlDocument();
             // A null resolver stops the DOCTYPE from fetching external entities or DTDs while
             // loading the portal reply.
-            xm2.XmlResolver = null;
-            xm2.LoadXml(postData);
-            string poznamky = "";
+            odpovedXml.XmlResolver = null;
+            odpovedXml.LoadXml(postData);
+            string idPodani = "";
 
             try
             {
                 // The ID is read from the first Data element's PZP_IdPodani attribute; a missing
                 // element or attribute throws and is reported, and "" is returned.
-                poznamky = xm2.GetElementsByTagName("Data")[0].Attributes["PZP_IdPodani"].Value.ToString();
+                idPodani = odpovedXml.GetElementsByTagName("Data")[0].Attributes["PZP_IdPodani"].Value.ToString();
             }
             catch (Exception ep) 
             {
@@ -222,7 +222,7 @@ namespace PZP
             }
 
 
-            return poznamky;
+            return idPodani;
 
         }
 
@@ -566,12 +566,12 @@ namespace PZP
             stream.Close();
 
             using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
-            using (Stream stream1 = response.GetResponseStream())
+            using (Stream responseStream = response.GetResponseStream())
             {
                 // Decodes using the response's declared charset; without one, the reply's XML
                 // declaration decides (utf-8 when it names none).
                 MemoryStream body = new MemoryStream();
-                stream1.CopyTo(body);
+                responseStream.CopyTo(body);
                 body.Position = 0;
                 Encoding encoding;
                 if ((response.ContentType ?? "").ToLower().Contains("charset="))
