@@ -32,8 +32,7 @@ namespace PZP
         static public string CalculateMD5HashBytes(byte[] input)
         {
             MD5 md5 = System.Security.Cryptography.MD5.Create();
-            byte[] inputBytes = input;
-            byte[] hash = md5.ComputeHash(inputBytes);
+            byte[] hash = md5.ComputeHash(input);
 
             StringBuilder sb = new StringBuilder();
             for (int i = 0; i < hash.Length; i++)
@@ -189,7 +188,7 @@ namespace PZP
                    where T : SymmetricAlgorithm, new()
             {
                 Rfc2898DeriveBytes rfc = new Rfc2898DeriveBytes(password, Encoding.Unicode.GetBytes(salt));
-                SymmetricAlgorithm sa = (SymmetricAlgorithm)Activator.CreateInstance<T>();
+                SymmetricAlgorithm sa = Activator.CreateInstance<T>();
                 byte[] key = rfc.GetBytes(sa.KeySize >> 3);
                 byte[] iv = rfc.GetBytes(sa.BlockSize >> 3);
 
@@ -214,7 +213,7 @@ namespace PZP
             {
 
                 Rfc2898DeriveBytes rfc = new Rfc2898DeriveBytes(password, Encoding.Unicode.GetBytes(salt));
-                SymmetricAlgorithm sa = (SymmetricAlgorithm)Activator.CreateInstance<T>();
+                SymmetricAlgorithm sa = Activator.CreateInstance<T>();
                 byte[] key = rfc.GetBytes(sa.KeySize >> 3);
                 byte[] iv = rfc.GetBytes(sa.BlockSize >> 3);
 

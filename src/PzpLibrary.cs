@@ -188,7 +188,6 @@ namespace PZP
             // PZP_PORTAL_URL, when set, sends every supported insurer's batches to that address instead.
             url = Environment.GetEnvironmentVariable("PZP_PORTAL_URL") ?? url;
 
-            Uri uri=new Uri(url);
             string postData = "";
 
      
@@ -213,7 +212,7 @@ namespace PZP
             {
                 // The ID is read from the first Data element's PZP_IdPodani attribute; a missing
                 // element or attribute throws and is reported, and "" is returned.
-                idPodani = odpovedXml.GetElementsByTagName("Data")[0].Attributes["PZP_IdPodani"].Value.ToString();
+                idPodani = odpovedXml.GetElementsByTagName("Data")[0].Attributes["PZP_IdPodani"].Value;
             }
             catch (Exception ep) 
             {
@@ -405,7 +404,7 @@ namespace PZP
             catch (Exception exp)
             {
 
-                chyba1 = exp.Message.ToString();
+                chyba1 = exp.Message;
                 MessageBox.Show("Podepsání algoritmem SHA-256 se nezdařilo, bude proveden druhý pokus SHA-1");
 
                 signed = "";
@@ -434,7 +433,7 @@ namespace PZP
                 catch (Exception exp)
                 {
 
-                    MessageBox.Show("Opakovaný pokus o podpis s SHA-1 selhal: \r\n" +exp.Message.ToString() +  "\r\n předchozí chyba:\r\n" + chyba1);
+                    MessageBox.Show("Opakovaný pokus o podpis s SHA-1 selhal: \r\n" +exp.Message +  "\r\n předchozí chyba:\r\n" + chyba1);
                     signed = "";
                     return null;
                 }
@@ -508,7 +507,7 @@ namespace PZP
            
                 // The wrapper is encoded with the same encoding it declares, so the result parses
                 // consistently.
-                vysledek = Encoding.GetEncoding(enc).GetBytes(@"<?xml version=""1.0"" encoding=""" + enc.ToString() + @"""?>" + "<Data>").Concat(vysledek).Concat(Encoding.GetEncoding(enc).GetBytes("</Data>")).ToArray();
+                vysledek = Encoding.GetEncoding(enc).GetBytes(@"<?xml version=""1.0"" encoding=""" + enc + @"""?>" + "<Data>").Concat(vysledek).Concat(Encoding.GetEncoding(enc).GetBytes("</Data>")).ToArray();
 
 
             return vysledek;
